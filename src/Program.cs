@@ -44,31 +44,38 @@ namespace ReleaseValidator
                 FileInfo notValidFile = notValidFilePath != null ? new FileInfo(notValidFilePath) : null;
                 if (validFile.Exists || (notValidFile != null && notValidFile.Exists))
                 {
-                    Console.WriteLine("Already exists in output so just deleting");
-                    nzbFiles[i].Delete();
+                    if (!configOptions.DryRun)
+                    {
+                        Console.WriteLine("Already exists in output so just deleting");
+                        nzbFiles[i].Delete();
+                    }
+                    else
+                    {
+                        Console.WriteLine("Already exists in output so just deleting (DRYRUN)");
+                    }
                 }
                 else
                 {
-                    string nzbText = "";
-                    using (Stream memStream = new MemoryStream()) {
-                        using (Stream gzipStream = File.OpenRead(nzbFiles[i].FullName))
-                        {
-                            using (Stream compressor = new GZipStream(gzipStream, CompressionMode.Decompress))
+                    try
+                    {
+                        string nzbText = "";
+                        using (Stream memStream = new MemoryStream()) {
+                            using (Stream gzipStream = File.OpenRead(nzbFiles[i].FullName))
                             {
-                                compressor.CopyTo(memStream);
-                                memStream.Flush();
-                                memStream.Position = 0;
-
-                                using (var reader = new StreamReader(memStream))
+                                using (Stream compressor = new GZipStream(gzipStream, CompressionMode.Decompress))
                                 {
-                                    nzbText = new StreamReader(memStream).ReadToEnd();
+                                    compressor.CopyTo(memStream);
+                                    memStream.Flush();
+                                    memStream.Position = 0;
+
+                                    using (var reader = new StreamReader(memStream))
+                                    {
+                                        nzbText = new StreamReader(memStream).ReadToEnd();
+                                    }
                                 }
                             }
                         }
-                    }
 
-                    try
-                    {
                         XmlDocument doc  = new XmlDocument();
                         doc.LoadXml(nzbText);
                         bool nzbIsValid = VerifyNzb(doc);
@@ -163,7 +170,7 @@ namespace ReleaseValidator
                     
                 }else if(testName.StartsWith("BlackListedSubject", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    String[] parts = testName.Split(':');
+                    String[] parts = testName.Split(':', 2);
                     if (parts.Length != 2)
                     {
                         Console.WriteLine("RegEx part of Test NameBlackList not found");

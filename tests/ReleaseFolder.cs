@@ -11,7 +11,8 @@ namespace ReleaseValidator.Tests
     {
         public const String Server = "NntpServer=localhost\nNntpUser=test\nNntpPassword=test\n";
 
-        public String FullName { get; } = Directory.CreateTempSubdirectory("releasevalidator").FullName;
+        //The quote in its name must reach unrar as part of a path
+        public String FullName { get; } = Directory.CreateTempSubdirectory("release\"validator").FullName;
 
         public ReleaseFolder()
         {

@@ -14,7 +14,7 @@ namespace ReleaseValidator.classes
             
             this.rarPath = path;
             MemoryStream rarBytes = new MemoryStream();
-            using (var reader = new BinaryReader(new FileStream(rarPath.FullName, FileMode.Open)))
+            using (var reader = new BinaryReader(new FileStream(rarPath.FullName, FileMode.Open, FileAccess.Read)))
             {
                 byte[] buffer = new byte[1024];
                 int byteCount = 0;
@@ -89,13 +89,13 @@ namespace ReleaseValidator.classes
                 tempDir.Create();
             }
 
-            String unrarCmdLine = "e -ai -ep -c -id -r -kb -p- -y -inul \"" + this.rarPath.FullName + "\" \"" + tempDir.FullName + "\"" ;
+            String[] unrarCmdLine = { "e", "-ai", "-ep", "-c", "-id", "-r", "-kb", "-p-", "-y", "-inul", this.rarPath.FullName, tempDir.FullName };
             if (useShell == 1)
             {
                 FileInfo unrarExec = new FileInfo("unrar.sh");
                 if (unrarExec.Exists) {
                     Console.WriteLine("Using unrar wrapper unrar.sh");
-                    unrarCmdLine = "\"" + unrarTool.FullName + "\" \"" + this.rarPath.FullName + "\" \"" + tempDir.FullName + "\"";
+                    unrarCmdLine = new String[] { unrarTool.FullName, this.rarPath.FullName, tempDir.FullName };
                     unrarTool = unrarExec;
                 }
             }
@@ -105,7 +105,10 @@ namespace ReleaseValidator.classes
             psi.UseShellExecute = false;
             psi.FileName = unrarTool.FullName;
             psi.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-            psi.Arguments = unrarCmdLine;
+            foreach (String arg in unrarCmdLine)
+            {
+                psi.ArgumentList.Add(arg);
+            }
 
             Console.WriteLine("Starting external unrar tool");
             System.Diagnostics.Process listFiller = System.Diagnostics.Process.Start(psi);
