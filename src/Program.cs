@@ -70,7 +70,7 @@ namespace ReleaseValidator
 
                                     using (var reader = new StreamReader(memStream))
                                     {
-                                        nzbText = new StreamReader(memStream).ReadToEnd();
+                                        nzbText = reader.ReadToEnd();
                                     }
                                 }
                             }
