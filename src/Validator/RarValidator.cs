@@ -111,8 +111,8 @@ namespace ReleaseValidator.classes
             }
 
             Console.WriteLine("Starting external unrar tool");
-            System.Diagnostics.Process listFiller = System.Diagnostics.Process.Start(psi);
-            listFiller.WaitForExit();
+            System.Diagnostics.Process unrarProcess = System.Diagnostics.Process.Start(psi);
+            unrarProcess.WaitForExit();
 
             Console.WriteLine("External unrar tool finished");
 
@@ -175,9 +175,9 @@ namespace ReleaseValidator.classes
             psi.Arguments = unrarCmdLine;
 
             Console.WriteLine("Starting external unrar tool");
-            System.Diagnostics.Process listFiller = System.Diagnostics.Process.Start(psi);
-            String unrarOut = listFiller.StandardOutput.ReadToEnd();
-            listFiller.WaitForExit();
+            System.Diagnostics.Process unrarProcess = System.Diagnostics.Process.Start(psi);
+            String unrarOut = unrarProcess.StandardOutput.ReadToEnd();
+            unrarProcess.WaitForExit();
 
             Console.WriteLine("External unrar tool finished");
 
