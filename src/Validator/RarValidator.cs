@@ -54,7 +54,6 @@ namespace ReleaseValidator.classes
         public bool IsPassworded()
         {
                 Byte mainArchiveHeaderFlags = rarBytes[10];
-                Byte mainArchiveHeaderFlags2 = rarBytes[11];
                 if ((mainArchiveHeaderFlags & 0x80) == 0x00)
                 {
                     return false;
